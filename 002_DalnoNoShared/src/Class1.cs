@@ -1,0 +1,8 @@
+namespace DalnoNo.Shared;
+
+/// <summary>
+/// Declares no members.
+/// </summary>
+public class Class1
+{
+}
