@@ -7,6 +7,11 @@ namespace DalnoNo.Shared;
 public sealed record CreateUserRequest(string Username, string? DisplayName = null, string? Password = null, string Role = "member");
 
 /// <summary>
+/// A hub user as the admin calls return it; Role is the same free string CreateUserRequest takes.
+/// </summary>
+public sealed record UserInfo(long Id, string Username, string? DisplayName, string Role);
+
+/// <summary>
 /// Returns the password alongside the user, since the request may leave it null.
 /// </summary>
 public sealed record CreatedUser(UserInfo User, string Password);

@@ -32,3 +32,21 @@ public sealed record FavoriteRequest(string Kind, string TargetId);
 public sealed record GrantRequest(Guid GrantorSessionId, Guid GranteeSessionId);
 
 public sealed record CreateOperatorRequest(string Name);
+
+/// <summary>
+/// Body of a send: exactly one of Room and To addresses it. Options make it a question;
+/// ChosenOptionId answers one, and ReplyTo threads it under an earlier iteration.
+/// </summary>
+public sealed record SendIterationRequest(
+    string Content,
+    long? Room = null,
+    Guid? To = null,
+    IReadOnlyList<Guid>? Mentions = null,
+    long? ReplyTo = null,
+    IReadOnlyList<IterationOption>? Options = null,
+    string? ChosenOptionId = null);
+
+/// <summary>
+/// The new iteration's id and how many sessions it was delivered to.
+/// </summary>
+public sealed record SendIterationResponse(long Id, int Recipients);

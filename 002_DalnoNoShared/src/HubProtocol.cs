@@ -1,3 +1,5 @@
+using System.Net.ServerSentEvents;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 
 namespace DalnoNo.Shared;
@@ -16,3 +18,20 @@ public sealed record MentionItem(IterationDto Iteration, bool Unread);
 public sealed record SetGroupRequest(string Group);
 public sealed record PurgeSessionRequest(string ConfirmName);
 public sealed record ResetPasswordWithTokenRequest(string Token, string NewPassword);
+
+/// <summary>
+/// One server-sent event: its name (null when the stream gave none) and its data lines joined.
+/// </summary>
+public sealed record SseFrame(string? Event, string Data);
+
+/// <summary>
+/// Reads a text/event-stream body as frames, handing on what the framework's SseParser parses.
+/// </summary>
+public static class Sse
+{
+    public static async IAsyncEnumerable<SseFrame> ReadAsync(Stream stream, [EnumeratorCancellation] CancellationToken ct = default)
+    {
+        await foreach (var item in SseParser.Create(stream).EnumerateAsync(ct).ConfigureAwait(false))
+            yield return new SseFrame(item.EventType, item.Data);
+    }
+}
