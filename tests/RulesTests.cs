@@ -28,10 +28,16 @@ public sealed class RulesTests
     [Fact]
     public void SessionQuota_RemainingAndPercent_StayInBounds()
     {
-        Assert.Equal((null, null), (new SessionQuota(null, 5, "ok", null).Remaining, new SessionQuota(null, 5, "ok", null).Percent));
-        Assert.Null(new SessionQuota(0, 5, "ok", null).Percent);
-        Assert.Equal((0L, 100), (new SessionQuota(100, 130, "ok", null).Remaining, new SessionQuota(100, 130, "ok", null).Percent));
-        Assert.Equal((2L, 33), (new SessionQuota(3, 1, "ok", null).Remaining, new SessionQuota(3, 1, "ok", null).Percent));
+        static (long? Remaining, int? Percent) Of(long? limit, long used)
+        {
+            var quota = new SessionQuota(limit, used, "ok", null);
+            return (quota.Remaining, quota.Percent);
+        }
+
+        Assert.Equal((null, null), Of(null, 5));
+        Assert.Null(Of(0, 5).Percent);
+        Assert.Equal((0L, 100), Of(100, 130));
+        Assert.Equal((2L, 33), Of(3, 1));
     }
 
     [Fact]
