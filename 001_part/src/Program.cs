@@ -13,10 +13,10 @@ var hubToken = Environment.GetEnvironmentVariable("HUB_TOKEN") ?? throw new Inva
 
 using var client = new HubClient(new Uri(hubUrl), hubToken);
 
-var Me = await client.MeAsync();
+var me = await client.MeAsync();
 // Diagnostics go to stderr because stdout carries only JSON-RPC responses; any other text there
 // would corrupt the protocol stream.
-Console.Error.WriteLine($"[mcp] sessão {Me.QualifiedName} no hub {hubUrl}");
+Console.Error.WriteLine($"[mcp] sessão {me.QualifiedName} no hub {hubUrl}");
 
 // Constructing the waiter starts the event stream and heartbeat at startup, so messages that
 // arrive before the first hub_wait are queued rather than lost.
@@ -111,7 +111,7 @@ async Task<string> CallToolAsync(string name, JsonElement toolArgs)
             var directory = await client.GetDirectoryAsync();
             var lines = new List<string>
             {
-                $"Você é {Me.AgentName} (identificador {Me.QualifiedName}; " +
+                $"Você é {me.AgentName} (identificador {me.QualifiedName}; " +
                 "use o identificador só para endereçar).",
                 string.Empty,
                 "Sessões:",
@@ -120,7 +120,7 @@ async Task<string> CallToolAsync(string name, JsonElement toolArgs)
             {
                 // The caller's own session is always marked "(você)", even when it is disabled;
                 // other sessions are marked offline only when not enabled.
-                var mark = s.Id == Me.Id ? " (você)" : s.Enabled ? "" : " (offline)";
+                var mark = s.Id == me.Id ? " (você)" : s.Enabled ? "" : " (offline)";
                 lines.Add($"- {s.QualifiedName} — {s.Supplier}{mark}");
             }
             lines.Add(string.Empty);
@@ -133,8 +133,8 @@ async Task<string> CallToolAsync(string name, JsonElement toolArgs)
         }
 
         case "hub_me":
-            return $"Você é {Me.AgentName}. Identificador no hub: {Me.QualifiedName}. " +
-                   $"Operador: {Me.Operator}. Fornecedor: {Me.Supplier}. " +
+            return $"Você é {me.AgentName}. Identificador no hub: {me.QualifiedName}. " +
+                   $"Operador: {me.Operator}. Fornecedor: {me.Supplier}. " +
                    "Apresente-se pelo nome; o identificador serve para menção e endereçamento.";
 
         case "hub_inbox":
