@@ -441,8 +441,7 @@ sealed class Waiter : IAsyncDisposable
         {
             // The call blocks only for the first message; anything already queued is then drained
             // without waiting, so one call returns a whole batch.
-            var first = await _channel.Reader.ReadAsync(timeout.Token);
-            result.Add(first);
+            result.Add(await _channel.Reader.ReadAsync(timeout.Token));
             while (_channel.Reader.TryRead(out var more))
             {
                 result.Add(more);
