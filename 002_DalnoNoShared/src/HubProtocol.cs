@@ -20,7 +20,8 @@ public sealed record PurgeSessionRequest(string ConfirmName);
 public sealed record ResetPasswordWithTokenRequest(string Token, string NewPassword);
 
 /// <summary>
-/// One server-sent event: its name (null when the stream gave none) and its data lines joined.
+/// One server-sent event: its name ("message" when the stream gave none, as SseParser reports it)
+/// and its data lines joined.
 /// </summary>
 public sealed record SseFrame(string? Event, string Data);
 
